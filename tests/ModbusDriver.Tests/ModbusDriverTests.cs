@@ -81,14 +81,15 @@ namespace ZenneLix.Tests {
             _driver.BaudRate = 19200;
             _driver.Retries = 1;
             _driver.TimeOut = 100;
-            _driver.WaitToRetry = 200;
+            _driver.WaitToRetry = 1000;
             _driver.Connect();
             var changed = Assert.Throws<InvalidOperationException>(() => _driver.PortName = MissingPort);
             Assert.Contains("Use Disconnect() method before changing port name.", changed.Message);
             var watch = Stopwatch.StartNew();
             var silent = Assert.Throws<DeviceIsNotRespondingException>(() => _driver.HoldingRegister.ReadUInt16(SilentSlave, 0));
-            // Two tries of 100 ms, 200 ms apart; the defaults would take 3 * 300 + 2 * 250 ms.
-            Assert.InRange(watch.ElapsedMilliseconds, 400, 1300);
+            // Two tries of 100 ms, 1000 ms apart; the default 2 retries or 250 ms between would take
+            // 2300 or 450 ms.
+            Assert.InRange(watch.ElapsedMilliseconds, 1100, 2000);
             Assert.Contains("100 ms", silent.Message);
         }
 

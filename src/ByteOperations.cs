@@ -42,10 +42,10 @@ namespace ZenneLix {
 
         public static sbyte UInt16ToSByte(ushort value) {
             string valueToSting = Convert.ToString(value, 2);
-            // Above 127 the string has 16 digits for a sign-extended word and Substring keeps the
-            // low 8, so 65535 gives -1.
+            // Above 127 only the last 8 digits, the low byte, are kept and read as signed, so 255
+            // and 65535 give -1.
             if (value > 127)
-                valueToSting = valueToSting.Substring(8);
+                valueToSting = valueToSting.Substring(valueToSting.Length - 8);
             var res8 = Convert.ToSByte(valueToSting, 2);
             return res8;
         }

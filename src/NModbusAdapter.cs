@@ -331,8 +331,7 @@ namespace ZenneLix {
                 ThrowDeviceIsNotRespondingException();
             }
             catch (Modbus.SlaveException) {
-                // The error reports the type as UInt16 even though the value is signed.
-                ThrowRegisterWritingException(slaveAddress, registerAddress, value, SupportedTypes.UInt16);
+                ThrowRegisterWritingException(slaveAddress, registerAddress, value, SupportedTypes.Int16);
             }
         }
 

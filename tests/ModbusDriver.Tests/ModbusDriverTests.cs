@@ -108,18 +108,24 @@ namespace ZenneLix.Tests {
             Assert.Contains("slave address: 1 | register address 99 | type: UInt32", read.Message);
             var write = Assert.Throws<RegisterWritingException>(() => _driver.HoldingRegister.WriteSByte(Slave, 100, -5));
             Assert.Contains("value: -5 | slave address: 1 | register address 100 | type: SByte", write.Message);
+            write = Assert.Throws<RegisterWritingException>(() => _driver.InputRegister.WriteInt16(Slave, 100, -2));
+            Assert.Contains("type: Int16", write.Message);
         }
 
         /// <summary>
         /// The other table holds zeros at the same addresses, so a read of the wrong kind fails.
         /// </summary>
         private void AssertReadsEachType(Register register, ushort[] table, ushort[] otherTable) {
-            new ushort[] {65535, 300, 1, 2}.CopyTo(table, 40);
-            new ushort[4].CopyTo(otherTable, 40);
+            new ushort[] {65535, 300, 1, 2, 255, 127}.CopyTo(table, 40);
+            new ushort[6].CopyTo(otherTable, 40);
             _driver.Connect();
             Assert.Equal(65535, register.ReadUInt16(Slave, 40));
             Assert.Equal(-1, register.ReadInt16(Slave, 40));
+            // The low byte read as signed.
             Assert.Equal(-1, register.ReadSByte(Slave, 40));
+            Assert.Equal(-1, register.ReadSByte(Slave, 44));
+            Assert.Equal(44, register.ReadSByte(Slave, 41));
+            Assert.Equal(127, register.ReadSByte(Slave, 45));
             Assert.Equal(44, register.ReadByte(Slave, 41));
             // High word first: {1, 2} is 65538, {65535, 300} is 0xFFFF012C.
             Assert.Equal(65538u, register.ReadUInt32(Slave, 42));

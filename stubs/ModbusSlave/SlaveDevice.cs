@@ -42,13 +42,10 @@ namespace ModbusSlave {
                 catch (TimeoutException) {
                 }
                 // Another slave's request, or a damaged one, gets no answer at all.
-                if (length < 4 || frame[0] != _slaveAddress ||
-                    ModbusSerialTransport.Crc(frame, length - 2) != (frame[length - 2] | frame[length - 1] << 8))
+                if (length < 4 || frame[0] != _slaveAddress || !ModbusSerialTransport.CrcMatches(frame, length))
                     continue;
                 byte[] reply = Answer(frame);
-                ushort crc = ModbusSerialTransport.Crc(reply, reply.Length - 2);
-                reply[reply.Length - 2] = (byte) crc;
-                reply[reply.Length - 1] = (byte) (crc >> 8);
+                ModbusSerialTransport.PutCrc(reply);
                 _serialPort.Write(reply, 0, reply.Length);
             }
         }

@@ -29,28 +29,29 @@ namespace Modbus.IO {
         public int WaitToRetryMilliseconds { get; set; }
 
         /// <summary>
-        /// CRC-16 of Modbus RTU over the first count bytes: polynomial 0xA001, start 0xFFFF. It is
-        /// sent low byte first.
+        /// Writes the CRC of all but the last two bytes into those two, low byte first.
         /// </summary>
-        public static ushort Crc(byte[] frame, int count) {
-            ushort crc = 0xFFFF;
-            for (int i = 0; i < count; i++) {
-                crc ^= frame[i];
-                for (int bit = 0; bit < 8; bit++)
-                    crc = (crc & 1) != 0 ? (ushort) ((crc >> 1) ^ 0xA001) : (ushort) (crc >> 1);
-            }
-            return crc;
+        public static void PutCrc(byte[] frame) {
+            ushort crc = Crc(frame, frame.Length - 2);
+            frame[frame.Length - 2] = (byte) crc;
+            frame[frame.Length - 1] = (byte) (crc >> 8);
+        }
+
+        /// <summary>
+        /// Whether the last two of the first length bytes are the CRC of the ones before them.
+        /// </summary>
+        public static bool CrcMatches(byte[] frame, int length) {
+            ushort crc = Crc(frame, length - 2);
+            return frame[length - 2] == (byte) crc && frame[length - 1] == (byte) (crc >> 8);
         }
 
         /// <summary>
         /// Sends [slave][function][fields] with its CRC and returns the reply without its CRC.
         /// </summary>
         internal byte[] Request(byte[] request) {
-            var frame = new byte[request.Length + 2];
-            request.CopyTo(frame, 0);
-            ushort crc = Crc(request, request.Length);
-            frame[request.Length] = (byte) crc;
-            frame[request.Length + 1] = (byte) (crc >> 8);
+            byte[] frame = request;
+            Array.Resize(ref frame, request.Length + 2);
+            PutCrc(frame);
             for (int attempt = 0;; attempt++) {
                 try {
                     _serialPort.DiscardInBuffer();
@@ -73,13 +74,25 @@ namespace Modbus.IO {
             bool isException = (reply[1] & 0x80) != 0;
             int length = isException ? 5 : reply[1] == 3 || reply[1] == 4 ? 5 + reply[2] : 8;
             ReadExactly(reply, 3, length - 3);
-            ushort crc = Crc(reply, length - 2);
-            if (reply[length - 2] != (byte) crc || reply[length - 1] != (byte) (crc >> 8))
+            if (!CrcMatches(reply, length))
                 throw new IOException("The reply's CRC does not match.");
             if (isException)
                 throw new SlaveException((byte) (reply[1] & 0x7F), reply[2]);
             Array.Resize(ref reply, length - 2);
             return reply;
+        }
+
+        /// <summary>
+        /// CRC-16 of Modbus RTU over the first count bytes: polynomial 0xA001, start 0xFFFF.
+        /// </summary>
+        private static ushort Crc(byte[] frame, int count) {
+            ushort crc = 0xFFFF;
+            for (int i = 0; i < count; i++) {
+                crc ^= frame[i];
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (crc & 1) != 0 ? (ushort) ((crc >> 1) ^ 0xA001) : (ushort) (crc >> 1);
+            }
+            return crc;
         }
 
         private void ReadExactly(byte[] buffer, int offset, int count) {

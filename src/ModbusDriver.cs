@@ -5,9 +5,9 @@ namespace ZenneLix {
     /// Public entry point; one adapter is shared by the holding and input register views.
     /// </summary>
     public class ModbusDriver : IModbusDriver {
-        public ModbusDriver(string portName, int baudRate, Parity party, int databits, StopBits stopbits) {
+        public ModbusDriver(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) {
             // Overrides the adapter's 1000 ms timeout with 300 ms.
-            _nModbus = new NModbusAdapter(portName, baudRate, party, databits, stopbits) {TimeOut = DefaultTimeOut};
+            _nModbus = new NModbusAdapter(portName, baudRate, parity, dataBits, stopBits) {TimeOut = DefaultTimeOut};
             _holdingRegister = new HoldingRegister(_nModbus);
             _inputRegister = new InputRegister(_nModbus);
         }

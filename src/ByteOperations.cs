@@ -8,46 +8,39 @@ namespace ZenneLix {
     internal static class ByteOperations {
         public static ushort Int16ToUInt16(short value) {
             // Convert.ToString with base 2 gives the two's-complement bits, so -2 becomes 65534.
-            var res16 = Convert.ToUInt16(Convert.ToString(value, 2), 2);
-            return res16;
+            return Convert.ToUInt16(Convert.ToString(value, 2), 2);
         }
 
         public static ushort[] Int32ToTwoRegister(int signedValue) {
             // Reuses the unsigned split after reinterpreting the bits: -1 becomes {65535, 65535}.
-            ushort[] res = UInt32ToTwoRegister(Convert.ToUInt32(Convert.ToString(signedValue, 2), 2));
-            return res;
+            return UInt32ToTwoRegister(Convert.ToUInt32(Convert.ToString(signedValue, 2), 2));
         }
 
         public static ushort SByteToUInt16(sbyte value) {
-            var res16 = Convert.ToUInt16(Convert.ToString(value, 2), 2);
-            return res16;
+            return Convert.ToUInt16(Convert.ToString(value, 2), 2);
         }
 
         public static int TwoRegisterToInt32(ushort[] registers) {
-            var res16 = Convert.ToInt32(Convert.ToString(TwoRegisterToUInt32(registers), 2), 2);
-            return res16;
+            return Convert.ToInt32(Convert.ToString(TwoRegisterToUInt32(registers), 2), 2);
         }
 
         public static uint TwoRegisterToUInt32(ushort[] registers) {
             // High word first: {1, 2} gives 65538.
-            uint res = Convert.ToUInt32(registers[0]*65536u + registers[1]);
-            return res;
+            return registers[0]*65536u + registers[1];
         }
 
         public static short UInt16ToInt16(ushort value) {
             // A 16-bit pattern with the top bit set parses as negative: 65535 gives -1.
-            var res16 = Convert.ToInt16(Convert.ToString(value, 2), 2);
-            return res16;
+            return Convert.ToInt16(Convert.ToString(value, 2), 2);
         }
 
         public static sbyte UInt16ToSByte(ushort value) {
-            string valueToSting = Convert.ToString(value, 2);
+            string valueToString = Convert.ToString(value, 2);
             // Above 127 only the last 8 digits, the low byte, are kept and read as signed, so 255
             // and 65535 give -1.
             if (value > 127)
-                valueToSting = valueToSting.Substring(valueToSting.Length - 8);
-            var res8 = Convert.ToSByte(valueToSting, 2);
-            return res8;
+                valueToString = valueToString.Substring(valueToString.Length - 8);
+            return Convert.ToSByte(valueToString, 2);
         }
 
         public static ushort[] UInt32ToTwoRegister(uint value) {

@@ -82,16 +82,14 @@ namespace ZenneLix {
         /// errors.
         /// </summary>
         private static string GenLogMessage(byte slaveAddress, ushort registerAddress, string valueType) {
-            string message = string.Format("Info: [slave address: {0} | register address {1} | type: {2}]",
-                                           slaveAddress, registerAddress, valueType);
-            return message;
+            return string.Format("Info: [slave address: {0} | register address {1} | type: {2}]",
+                                 slaveAddress, registerAddress, valueType);
         }
 
         private static string GenLogMessage(byte slaveAddress, ushort registerAddress, long value, string valueType) {
-            string message = string.Format(
+            return string.Format(
                 "Info: [value: {0} | slave address: {1} | register address {2} | type: {3}]", value,
                 slaveAddress, registerAddress, valueType);
-            return message;
         }
 
         public byte ReadByte_HoldingRegisters(byte slaveAddress, ushort registerAddress) {
